@@ -1,0 +1,6 @@
+namespace backstage.Models.Admin
+{
+    public static class Constant
+    {
+    }
+}
