@@ -731,7 +731,7 @@ public class TokenVaultController : Controller
 	{
 		ResultModel result = new ResultModel();
 		
-		return result;
+		return await DeleteMask(form);
 	}
 
 
