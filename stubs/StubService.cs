@@ -54,6 +54,7 @@ namespace Stubs
 
         static JsonObject Ok(JsonObject? reply = null) { reply ??= new JsonObject(); reply["r"] = 0; return reply; }
         static JsonObject Fail(string m, int r = 1) => new JsonObject { ["r"] = r, ["m"] = m };
+        static JsonArray Arr(IEnumerable<JsonNode> items) => new JsonArray(items.ToArray());
         static int Int(object? value) => int.TryParse(value?.ToString(), out int i) ? i : 0;
         static string Str(JsonNode? node) => node?.ToString() ?? "";
 
@@ -76,7 +77,7 @@ namespace Stubs
             {
                 case "/admin/list":
                     var entries = admins.Select(a => new JsonObject { ["uid"] = a.Key, ["username"] = users[a.Key].username, ["name"] = users[a.Key].name, ["enabled"] = a.Value });
-                    return Ok(new JsonObject { ["userCount"] = admins.Count, ["users"] = new JsonArray(entries.ToArray<JsonNode>()) });
+                    return Ok(new JsonObject { ["userCount"] = admins.Count, ["users"] = Arr(entries) });
                 case "/admin/add":
                     foreach (var item in JsonNode.Parse(F("user"))!.AsArray())
                     {
@@ -94,7 +95,7 @@ namespace Stubs
                     users[holder].password = F("newpwd");
                     return Ok();
                 case "/user/list":
-                    return Ok(new JsonObject { ["userCount"] = users.Count, ["users"] = new JsonArray(users.Values.Select(UserJson).ToArray<JsonNode>()) });
+                    return Ok(new JsonObject { ["userCount"] = users.Count, ["users"] = Arr(users.Values.Select(UserJson)) });
                 case "/user/get":
                     if (!users.TryGetValue(Int(F("uid")), out var found)) return Fail("user not found");
                     var user = UserJson(found);
@@ -119,7 +120,7 @@ namespace Stubs
                     users[holder].password = F("newpwd");
                     return Ok();
                 case "/merchant/list":
-                    return Ok(new JsonObject { ["count"] = merchants.Count, ["merchants"] = new JsonArray(merchants.Values.Select(MerchantJson).ToArray<JsonNode>()) });
+                    return Ok(new JsonObject { ["count"] = merchants.Count, ["merchants"] = Arr(merchants.Values.Select(MerchantJson)) });
                 case "/merchant/get":
                     if (!merchants.TryGetValue(Int(F("merchant_id")), out var merchant)) return Fail("merchant not found");
                     return Ok(new JsonObject { ["merchant"] = MerchantJson(merchant) });
@@ -166,7 +167,7 @@ namespace Stubs
             if (path == "/v2/vault/get" && id == "")
             {
                 var list = vaults.Values.Where(v => v.merchant_id == Int(merchantId)).Select(VaultJson);
-                return Ok(new JsonObject { ["info"] = new JsonArray(list.ToArray<JsonNode>()) });
+                return Ok(new JsonObject { ["info"] = Arr(list) });
             }
             if (!vaults.TryGetValue(Int(id), out var vault) || vault.merchant_id != Int(merchantId)) return Fail("vault not found");
             if (path == "/v2/vault/get")
@@ -176,11 +177,11 @@ namespace Stubs
                 {
                     var field = new JsonObject { ["id"] = f.id, ["name"] = f.name };
                     if (info == "FIELDS") { field["key_name"] = f.key_name; field["format_exp"] = f.format_exp; }
-                    if (info == "USERS") field["users"] = new JsonArray(f.users.Select(u => new JsonObject { ["uid"] = u.uid, ["masks"] = new JsonArray(u.masks.Select(m => (JsonNode)m).ToArray()) }).ToArray<JsonNode>());
-                    if (info == "MASKS") field["masks"] = new JsonArray(f.masks.Select(m => new JsonObject { ["id"] = m.id, ["name"] = m.name, ["type"] = m.type, ["setting"] = m.setting }).ToArray<JsonNode>());
+                    if (info == "USERS") field["users"] = Arr(f.users.Select(u => new JsonObject { ["uid"] = u.uid, ["masks"] = Arr(u.masks.Select(m => (JsonNode)m)) }));
+                    if (info == "MASKS") field["masks"] = Arr(f.masks.Select(m => new JsonObject { ["id"] = m.id, ["name"] = m.name, ["type"] = m.type, ["setting"] = m.setting }));
                     return field;
                 });
-                return Ok(new JsonObject { ["fields"] = new JsonArray(fields.ToArray<JsonNode>()) });
+                return Ok(new JsonObject { ["fields"] = Arr(fields) });
             }
             var items = JsonNode.Parse(data);
             var failInfo = new List<string>();
@@ -191,7 +192,7 @@ namespace Stubs
                 if (field == null || !users.ContainsKey(uid) || field.users.Any(u => u.uid == uid)) return Fail("field or user not found, or the user is on the field already");
                 field.users.Add(new FieldUser { uid = uid, masks = { Int(items?["mask"]) } });
             }
-            foreach (var item in info == "USERS" ? new JsonArray() : items!.AsArray())
+            else foreach (var item in items!.AsArray())
             {
                 if (info == "FIELDS")
                 {
@@ -214,7 +215,7 @@ namespace Stubs
                 }
             }
             var reply = Ok();
-            if (failInfo.Count > 0) reply["failInfo"] = new JsonArray(failInfo.Select(f => (JsonNode)f).ToArray());
+            if (failInfo.Count > 0) reply["failInfo"] = Arr(failInfo.Select(f => (JsonNode)f));
             return reply;
         }
     }

@@ -11,8 +11,8 @@ namespace backstage.Tests
         private readonly Site _site;
         public TokenVaultPagesTests(Site site) => _site = site;
 
-        private static Task<string> VaultRows(HttpClient admin, int merchantId) =>
-            Post(admin, "/TokenVault/ListTokenVaultAjax", ("merchantId", merchantId.ToString())).ContinueWith(r => Text(r.Result)).Unwrap();
+        private static async Task<string> VaultRows(HttpClient admin, int merchantId) =>
+            await Text(await Post(admin, "/TokenVault/ListTokenVaultAjax", ("merchantId", merchantId.ToString())));
 
         private static async Task<int> CreateVault(HttpClient admin, int merchantId, string name)
         {
