@@ -79,11 +79,8 @@ namespace backstage.Controllers
                         if (userLogin.r == 0 && !string.IsNullOrEmpty(userLogin.token))
                         {
                             string? role = "";
-                            // This one username is made Admin without asking the service. Every
-                            // other account starts as Merchant and is raised to Admin only if the
+                            // Every account starts as Merchant and is raised to Admin only if the
                             // admin list holds it with enabled == 1.
-                            if (user.username == "theone") { role = "Admin"; }
-                            else
                             {
                                 // url, httpMethod and parameters are reassigned here for the
                                 // admin-list call. If the loop ran again after this point it would
@@ -185,9 +182,8 @@ namespace backstage.Controllers
                         {
                             TempData["IsSuccess"] = false;
                             TempData["msg"] = userLogin.m;
-                            // The view gets result.Message as its model, and the service's message
-                            // text goes to TempData for display.
-                            return View(result.Message);
+                            // The service's message text goes to TempData for display.
+                            return View();
                         }
                     }
                     else { return BadRequest(result.Message); }
@@ -303,9 +299,8 @@ namespace backstage.Controllers
                     try
                     {
                         GetUserResponse user_Response = JsonConvert.DeserializeObject<GetUserResponse>(result.Data.ToString());
-                        // When r == 0 but the username is empty, nothing is returned and
-                        // currentRetry is not raised. The loop repeats the same request with the
-                        // same type.
+                        // When r == 0 but the username is empty, the attempt counts as failed
+                        // and the next type is tried.
                         if (user_Response.r == 0)
                         {
                             if (!String.IsNullOrEmpty(user_Response.user.username))
@@ -321,6 +316,8 @@ namespace backstage.Controllers
                                 user_Response.user.uid = uid;
                                 return View(user_Response.user);
                             }
+                            currentRetry++;
+                            parameters["type"] = types[Math.Min(currentIndex + 1, types.Length - 1)];
                         }
                         else
                         {
@@ -406,9 +403,7 @@ namespace backstage.Controllers
                         {
                             TempData["IsSuccess"] = false;
                             TempData["msg"] = "發生錯誤";
-                            // This branch passes returnUrl as an action name. The other exits use
-                            // RedirectToReturnUrl.
-                            return RedirectToAction(returnUrl);
+                            return RedirectToReturnUrl(returnUrl);
                         }
                     }
                     catch (Exception ex)
@@ -449,11 +444,11 @@ namespace backstage.Controllers
 
             string url = _config["IP"] + "/admin/changepassword";
 
-            // The model error is added, but ModelState is not checked before the call. The request
-            // is sent even when this error is present.
-            if (string.IsNullOrEmpty(user.password))
+            // An empty new password is not sent: the form comes back with the error beside it.
+            if (string.IsNullOrEmpty(user.newPassword))
             {
-                ModelState.AddModelError("Password", "密碼不能為空");
+                ModelState.AddModelError("newPassword", "密碼不能為空");
+                return View(user);
             }
             HttpMethod httpMethod = HttpMethod.Post;
             string? token = User.FindFirstValue("token");
@@ -605,9 +600,8 @@ namespace backstage.Controllers
                         { "token", token }, { "data", JsonConvert.SerializeObject(existUser) }
                     };
                     result = await _callApi.CallAPI(url, parameters, httpMethod);
-                    // /user/mod counts as successful on transport success alone. Its r is not
-                    // read.
-                    if (result.IsSuccess)
+                    // /user/mod counts as successful only when the call goes through with r == 0.
+                    if (result.IsSuccess && JsonConvert.DeserializeObject<Response>(result.Data.ToString()).r == 0)
                     {
                         TempData["IsSuccess"] = true;
                         TempData["msg"] = "編輯成功";
@@ -645,7 +639,7 @@ namespace backstage.Controllers
                         }
                         return RedirectToAction("ListUsers");
                     }
-                    // Reached when the /user/mod call itself fails at transport level.
+                    // Reached when the /user/mod call fails or the service refuses the edit.
                     TempData["IsSuccess"] = false;
                     TempData["msg"] = "user_id不存在";
                     return View(existUser);
@@ -800,9 +794,14 @@ namespace backstage.Controllers
             {
                 UserAdmin = JsonConvert.DeserializeObject<UserResponse>(result.Data.ToString());
                 // FirstOrDefault gives null when the uid is not yet an admin, which is what sends
-                // control into the add branch. If the list call fails, existAdmin stays a new
-                // empty User rather than null, and the code goes to /admin/mod.
+                // control into the add branch. If the list call fails, the failure is answered.
                 existAdmin = UserAdmin.Users.Where(u => u.uid == uid).FirstOrDefault();
+            }
+            else
+            {
+                resultModel.IsSuccess = false;
+                resultModel.Message = result.Message;
+                return resultModel;
             }
             // 若admin資料不存在
             if (existAdmin == null)

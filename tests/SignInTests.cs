@@ -26,6 +26,21 @@ namespace backstage.Tests
         }
 
         [Fact]
+        public async Task TheoneWithItsAdminEntryDisabledIsSignedInAsMerchant()
+        {
+            var admin = await _site.Admin();
+            await Post(admin, "/User/AdminAddAjax", ("uid", "1"), ("isAdmin", "0"));
+            try
+            {
+                Assert.Contains("<p id=\"role\">Merchant</p>", await Text(await SignIn(_site.Client(), "theone", AdminPassword)));
+            }
+            finally
+            {
+                await Post(admin, "/User/AdminAddAjax", ("uid", "1"), ("isAdmin", "1"));
+            }
+        }
+
+        [Fact]
         public async Task UserWithoutAdminEntryIsSignedInAsMerchant()
         {
             var name = NewName();
