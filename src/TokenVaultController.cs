@@ -102,7 +102,7 @@ public class TokenVaultController : Controller
 				}
 				else
 				{
-					RedirectToAction("List");
+					return RedirectToAction("List");
 				}
 			}
 		}
@@ -153,7 +153,7 @@ public class TokenVaultController : Controller
 			if (resultInfo.r == 0)
 			{
 				var field = resultInfo.fields.Where(f => f.id == field_id).FirstOrDefault();
-
+				if (field == null) { return View(); }
 
 				foreach (var u in field.users)
 				{
@@ -324,7 +324,7 @@ public class TokenVaultController : Controller
 			else{
 					TempData["IsSuccess"] = false;
 					TempData["msg"] = "檢查merchant_id失敗";
-					return RedirectToAction("ListUsers");
+					return RedirectToAction("ListUsers", routeValues);
 			}
 
 
@@ -349,12 +349,14 @@ public class TokenVaultController : Controller
 					{
 						TempData["IsSuccess"] = false;
 						TempData["msg"] ="field_id不存在";
+						return RedirectToAction("ListUsers", routeValues);
 					}
 				}
 				else
 				{
 					TempData["IsSuccess"] = false;
 					TempData["msg"] ="field_id不存在";
+					return RedirectToAction("ListUsers", routeValues);
 				}
 			}
 			else{
@@ -376,15 +378,11 @@ public class TokenVaultController : Controller
 					{ "data", JsonConvert.SerializeObject(paramDepartment) }
 				};
 			result = await _callApi.CallAPI(url, addUserToDP, httpMethod);
-			if (!result.IsSuccess)
+			if (!result.IsSuccess || JsonConvert.DeserializeObject<DepartmentsResponse>(result.Data.ToString()).r != 0)
 			{
-				var response = JsonConvert.DeserializeObject<DepartmentsResponse>(result.Data.ToString());
-				if (response.r != 0)
-				{
 						TempData["IsSuccess"] = false;
 						TempData["msg"] = "加入部門失敗";
 						return RedirectToAction("ListUsers", routeValues);
-				}
 			}
 			// AddUsers to token vault access
 			TokenVaultResponse vaultResponse = new TokenVaultResponse();
@@ -675,7 +673,7 @@ public class TokenVaultController : Controller
 			};
 			var maskJson = System.Text.Json.JsonSerializer.Serialize(mks);
 			var masks = new[] {
-				new {act = "MOD", id=Convert.ToInt32(form["mask_id"]), name  = form["name"].ToString(), type = Convert.ToInt32(form["type"]), setting =maskJson },
+				new {act = "DEL", id=Convert.ToInt32(form["mask_id"]), name  = form["name"].ToString(), type = Convert.ToInt32(form["type"]), setting =maskJson },
 			};
 			string maskName = form["name"];
 			var param = new Dictionary<string, string>
@@ -730,8 +728,75 @@ public class TokenVaultController : Controller
 	public async Task<ResultModel> EditMask(IFormCollection form)
 	{
 		ResultModel result = new ResultModel();
-		
-		return await DeleteMask(form);
+		try
+		{
+			var url = "" + _config["IP"] + "/v2/vault";
+
+			if (string.IsNullOrEmpty(form["name"]))
+			{
+				result.IsSuccess = false;
+				result.Message = "名稱不能為空";
+				return result;
+			}
+			var httpMethod = HttpMethod.Post;
+			var access_token = User.FindFirstValue("token");
+			var mks = new
+			{
+				up=Convert.ToInt32(form["mask"]), 
+				min=Convert.ToInt32(form["size_init"]), 
+				max=Convert.ToInt32(form["size_end"]), 
+			};
+			var maskJson = System.Text.Json.JsonSerializer.Serialize(mks);
+			var masks = new[] {
+				new {act = "MOD", id=Convert.ToInt32(form["mask_id"]), name  = form["name"].ToString(), type = Convert.ToInt32(form["type"]), setting =maskJson },
+			};
+			string maskName = form["name"];
+			var param = new Dictionary<string, string>
+			{
+				{"Merchant_id",form["merchant_id"]},
+				{"info","MASKS"},
+				{"id",form["vault_id"]},
+				{"data",JsonConvert.SerializeObject( masks)}
+			};
+			ResultModel responseMessage = await _callApi.CallAPI(url, param, httpMethod);
+			if (responseMessage.IsSuccess)
+			{
+				TokenVault_management.Models.Response cp = JsonConvert.DeserializeObject<TokenVault_management.Models.Response>(responseMessage.Data.ToString());
+
+				if (cp.r == 0)
+				{
+					if (cp.failInfo == null)
+					{
+
+						result.IsSuccess = true;
+						result.Message = "Create success";
+						return result;
+					}
+					else
+					{
+						result.IsSuccess = false;
+						result.Message = Regex.Unescape(string.Join(", ", cp.failInfo));
+						return result;
+					}
+				}
+				else
+				{
+					result.IsSuccess = false;
+					result.Message = cp.m.ToString();
+					return result;
+				}
+			}
+		}
+		catch (Exception e)
+		{
+			result.IsSuccess = false;
+			//添加內部訊息
+			result.Message = e.Message + e.InnerException?.Message;
+			return result;
+		}
+		result.IsSuccess = false;
+		result.Message = "Create fail.";
+		return result;
 	}
 
 
@@ -878,7 +943,7 @@ public class TokenVaultController : Controller
 				{
 					return View(response.info[0]);
 				}
-				RedirectToAction("List");
+				return RedirectToAction("List");
 			}
 		}
 		return View();

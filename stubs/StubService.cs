@@ -209,6 +209,7 @@ namespace Stubs
                 {
                     var mask = vault.fields.SelectMany(f => f.masks).FirstOrDefault(m => m.id == Int(item?["id"]));
                     if (mask == null) { failInfo.Add("mask id " + Str(item?["id"]) + " not found"); continue; }
+                    if (Str(item?["act"]) == "DEL") { vault.fields.ForEach(f => f.masks.Remove(mask)); continue; }
                     mask.name = Str(item?["name"]);
                     mask.type = Int(item?["type"]);
                     mask.setting = Str(item?["setting"]);

@@ -31,8 +31,8 @@ namespace backstage.Tests
             return (merchantId, vaultId, Id(await admin.GetStringAsync("/TokenVault/ListFields" + query), name), query);
         }
 
-        private static Task<HttpResponseMessage> PostMask(HttpClient admin, (int, int, int, string) field, string name, params (string, string)[] more) =>
-            Post(admin, "/TokenVault/" + (more.Length == 0 ? "CreateMask" : "EditMask"), new[] { ("merchant_id", field.Item1.ToString()), ("vault_id", field.Item2.ToString()),
+        private static Task<HttpResponseMessage> PostMask(HttpClient admin, (int, int, int, string) field, string action, string name, params (string, string)[] more) =>
+            Post(admin, "/TokenVault/" + action, new[] { ("merchant_id", field.Item1.ToString()), ("vault_id", field.Item2.ToString()),
                 ("field_id", field.Item3.ToString()), ("name", name), ("type", "1"), ("mask", "4"), ("size_init", "0"), ("size_end", "6") }.Concat(more).ToArray());
 
         [Fact]
@@ -85,8 +85,9 @@ namespace backstage.Tests
             var admin = await _site.Admin();
             var field = await Field(admin);
             var uid = await CreateUser(admin, NewName());
-            await PostMask(admin, field, "first");
+            await PostMask(admin, field, "CreateMask", "first");
             var body = new Dictionary<string, int> { ["Merchant_id"] = field.Item1, ["vault_id"] = field.Item2, ["field_id"] = field.Item3, ["user_id"] = uid };
+            Assert.Contains("field_id不存在", await Text(await admin.PostAsJsonAsync("/TokenVault/AddUsers", new Dictionary<string, int>(body) { ["field_id"] = 99999 })));
             Assert.Contains("加入Fields成功", await Text(await admin.PostAsJsonAsync("/TokenVault/AddUsers", body)));
             var page = await admin.GetStringAsync("/TokenVault/ListUsers" + field.Item4 + "&field_id=" + field.Item3);
             Assert.Matches("<td>" + uid + @"</td><td>\[1\]</td>", page);
@@ -98,10 +99,10 @@ namespace backstage.Tests
         {
             var admin = await _site.Admin();
             var field = await Field(admin);
-            Assert.Contains("Create success", await Text(await PostMask(admin, field, "last4")));
+            Assert.Contains("Create success", await Text(await PostMask(admin, field, "CreateMask", "last4")));
             var page = await Text(await admin.GetAsync("/TokenVault/ListMasks" + field.Item4 + "&field_id=" + field.Item3));
             Assert.Matches(@"<td>\d+</td><td>last4</td><td>1</td><td>{""up"":4,""min"":0,""max"":6}</td>", page);
-            Assert.Contains("名稱不能為空", await Text(await PostMask(admin, field, "")));
+            Assert.Contains("名稱不能為空", await Text(await PostMask(admin, field, "CreateMask", "")));
         }
 
         [Fact]
@@ -109,11 +110,23 @@ namespace backstage.Tests
         {
             var admin = await _site.Admin();
             var field = await Field(admin);
-            await PostMask(admin, field, "before");
+            await PostMask(admin, field, "CreateMask", "before");
             var url = "/TokenVault/ListMasks" + field.Item4 + "&field_id=" + field.Item3;
             var maskId = Id(await admin.GetStringAsync(url), "before");
-            Assert.Contains("Create success", await Text(await PostMask(admin, field, "after", ("mask_id", maskId.ToString()))));
+            Assert.Contains("Create success", await Text(await PostMask(admin, field, "EditMask", "after", ("mask_id", maskId.ToString()))));
             Assert.Equal(maskId, Id(await admin.GetStringAsync(url), "after"));
+        }
+
+        [Fact]
+        public async Task DeleteMaskRemovesTheMask()
+        {
+            var admin = await _site.Admin();
+            var field = await Field(admin);
+            await PostMask(admin, field, "CreateMask", "gone");
+            var url = "/TokenVault/ListMasks" + field.Item4 + "&field_id=" + field.Item3;
+            var maskId = Id(await admin.GetStringAsync(url), "gone");
+            Assert.Contains("Create success", await Text(await PostMask(admin, field, "DeleteMask", "gone", ("mask_id", maskId.ToString()))));
+            Assert.DoesNotContain("<td>gone</td>", await admin.GetStringAsync(url));
         }
     }
 }
