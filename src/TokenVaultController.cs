@@ -46,15 +46,14 @@ public class TokenVaultController : Controller
 		ViewBag.Merchant_id = merchantId;
 
 		DepartmentsResponse dp = new DepartmentsResponse();
-		var url = "" + _config["IP"] + "/merchant/list";
+		var url = _config["IP"] + "/merchant/list";
 		var httpMethod = HttpMethod.Post;
 		var access_token = User.FindFirstValue("token");
 		var param = new Dictionary<string, string>
 		{
 			{"token",access_token}
 		};
-		ResultModel result;
-		result = await _callApi.CallAPI(url, param, httpMethod);
+		ResultModel result = await _callApi.CallAPI(url, param, httpMethod);
 		if (result.IsSuccess)
 		{
 			dp = JsonConvert.DeserializeObject<DepartmentsResponse>(result.Data.ToString());
@@ -82,15 +81,14 @@ public class TokenVaultController : Controller
 
 		var access_token = User.FindFirstValue("token");
 		var httpMethod = HttpMethod.Post;
-		var url = "" + _config["IP"] + "/v2/vault/get";
+		var url = _config["IP"] + "/v2/vault/get";
 		var param = new Dictionary<string, string>
 		{
 			{"Merchant_id",Merchant_id.ToString()},
 			{"id",vault_id.ToString()},
 			{ "info","INFO"}
 		};
-		ResultModel result;
-		result = await _callApi.CallAPI(url, param, httpMethod);
+		ResultModel result = await _callApi.CallAPI(url, param, httpMethod);
 		if (result.IsSuccess)
 		{
 			response = JsonConvert.DeserializeObject<TokenVaultResponse>(result.Data.ToString());
@@ -106,7 +104,7 @@ public class TokenVaultController : Controller
 				}
 			}
 		}
-		url = "" + _config["IP"] + "/v2/vault/get";
+		url = _config["IP"] + "/v2/vault/get";
 		httpMethod = HttpMethod.Post;
 		param = new Dictionary<string, string>
 		{
@@ -136,7 +134,7 @@ public class TokenVaultController : Controller
 		ViewBag.field_id = field_id;
 		DepartmentsResponse dp = new DepartmentsResponse();
 
-		var url = "" + _config["IP"] + "/v2/vault/get";
+		var url = _config["IP"] + "/v2/vault/get";
 		var httpMethod = HttpMethod.Post;
 		var access_token = User.FindFirstValue("token");
 		var param = new Dictionary<string, string>
@@ -145,8 +143,7 @@ public class TokenVaultController : Controller
 			{"id",vault_id.ToString()},
 			{"info","USERS"}
 		};
-		ResultModel result;
-		result = await _callApi.CallAPI(url, param, httpMethod);
+		ResultModel result = await _callApi.CallAPI(url, param, httpMethod);
 		if (result.IsSuccess)
 		{
 			var resultInfo = JsonConvert.DeserializeObject<FieldsResponse>(result.Data.ToString());
@@ -161,7 +158,7 @@ public class TokenVaultController : Controller
 				}
 
 
-				url = "" + _config["IP"] + "/user/list";
+				url = _config["IP"] + "/user/list";
 				httpMethod = HttpMethod.Post;
 				var types = new string[] { "all" };
 				var a = new
@@ -195,7 +192,7 @@ public class TokenVaultController : Controller
 				}
 
 
-				url = "" + _config["IP"] + "/v2/vault/get";
+				url = _config["IP"] + "/v2/vault/get";
 				httpMethod = HttpMethod.Post;
 				 param = new Dictionary<string, string>
 				{
@@ -253,7 +250,7 @@ public class TokenVaultController : Controller
 					routeValues.Add("field_id",field_id.ToString());
 		    if (!User.Identity.IsAuthenticated) { return RedirectToAction("Login", "User"); }
 			string access_token = User.FindFirstValue("token");
-			string url = "" + _config["IP"] + "/user/list";
+			string url = _config["IP"] + "/user/list";
 			var httpMethod = HttpMethod.Post;
 			var types = new string[] { "all" };
 			var a = new
@@ -264,8 +261,7 @@ public class TokenVaultController : Controller
 			{
 				{"token",access_token}, {"types", JsonConvert.SerializeObject(a)}, {"email","1"},{"phone","1"}
 			};
-			ResultModel result;
-			result = await _callApi.CallAPI(url, paramGetUser, httpMethod);
+			ResultModel result = await _callApi.CallAPI(url, paramGetUser, httpMethod);
 			if (result.IsSuccess)
 			{
 				UserResponse ur = JsonConvert.DeserializeObject<UserResponse>(result.Data.ToString());
@@ -293,7 +289,7 @@ public class TokenVaultController : Controller
 				return RedirectToAction("ListUsers", routeValues);
 			}
 			// 檢查部門是否存在
-			url = "" + _config["IP"] + "/merchant/list";
+			url = _config["IP"] + "/merchant/list";
 			httpMethod = HttpMethod.Post;
 				var getMerchantParam = new Dictionary<string, string>
 				{
@@ -329,7 +325,7 @@ public class TokenVaultController : Controller
 
 
 			//先檢查field_id是否存在
-			var checkFieldUrl = "" + _config["IP"] + "/v2/vault/get";
+			var checkFieldUrl = _config["IP"] + "/v2/vault/get";
 			httpMethod = HttpMethod.Post;
 			var param = new Dictionary<string, string>
 				{
@@ -367,7 +363,7 @@ public class TokenVaultController : Controller
 
 
 
-			url = "" + _config["IP"] + "/merchant/adduser";
+			url = _config["IP"] + "/merchant/adduser";
 			httpMethod = HttpMethod.Post;
 			var paramDepartment = new[] {
 				new { id=user_id.ToString(), department=Merchant_id.ToString() }
@@ -386,7 +382,7 @@ public class TokenVaultController : Controller
 			}
 			// AddUsers to token vault access
 			TokenVaultResponse vaultResponse = new TokenVaultResponse();
-			var addUserToVault = "" + _config["IP"] + "/merchant/vault/access";
+			var addUserToVault = _config["IP"] + "/merchant/vault/access";
 			httpMethod = HttpMethod.Post;
 			var paramAddUserToVault = new Dictionary<string, string>
 				{
@@ -403,7 +399,7 @@ public class TokenVaultController : Controller
 
 			//AddUsers to vault field
 			FieldsResponse fieldResponse = new FieldsResponse();
-			var addUserFieldURL = "" + _config["IP"] + "/v2/vault"; 
+			var addUserFieldURL = _config["IP"] + "/v2/vault"; 
 			httpMethod = HttpMethod.Post;
 			var addUserToField = new
 			{
@@ -453,7 +449,7 @@ public class TokenVaultController : Controller
 		routeValues.Add("Merchant_id",Merchant_id.ToString());
 		routeValues.Add("vault_id",vault_id.ToString());
 		routeValues.Add("field_id",field_id.ToString());
-		var url = "" + _config["IP"] + "/v2/vault/get";
+		var url = _config["IP"] + "/v2/vault/get";
 		var httpMethod = HttpMethod.Post;
 		var access_token = User.FindFirstValue("token");
 		var param = new Dictionary<string, string>
@@ -462,8 +458,7 @@ public class TokenVaultController : Controller
 			{"id",vault_id.ToString()},
 			{ "info","INFO"}
 		};
-		ResultModel result;
-		result = await _callApi.CallAPI(url, param, httpMethod);
+		ResultModel result = await _callApi.CallAPI(url, param, httpMethod);
 		if (result.IsSuccess)
 		{
 			TokenVaultResponse response = JsonConvert.DeserializeObject<TokenVaultResponse>(result.Data.ToString());
@@ -507,7 +502,7 @@ public class TokenVaultController : Controller
 
 		try
 		{
-			var url = "" + _config["IP"] + "/v2/vault";
+			var url = _config["IP"] + "/v2/vault";
 			if (!User.Identity.IsAuthenticated) { return RedirectToAction("Login", "User"); }
 
 			if (string.IsNullOrEmpty(FieldForCreate.name))
@@ -528,8 +523,7 @@ public class TokenVaultController : Controller
 			{"id",FieldForCreate.vault_id.ToString()},
 			{"data",JsonConvert.SerializeObject( field)}
 		};
-			ResultModel result;
-			result = await _callApi.CallAPI(url, param, httpMethod);
+			ResultModel result = await _callApi.CallAPI(url, param, httpMethod);
 			if (result.IsSuccess)
 			{
 				FieldsResponse fp = JsonConvert.DeserializeObject<FieldsResponse>(result.Data.ToString());
@@ -580,7 +574,7 @@ public class TokenVaultController : Controller
 		ResultModel result = new ResultModel();
 		try
 		{
-			var url = "" + _config["IP"] + "/v2/vault";
+			var url = _config["IP"] + "/v2/vault";
 
 			if (string.IsNullOrEmpty(form["name"]))
 			{
@@ -655,7 +649,7 @@ public class TokenVaultController : Controller
 		ResultModel result = new ResultModel();
 		try
 		{
-			var url = "" + _config["IP"] + "/v2/vault";
+			var url = _config["IP"] + "/v2/vault";
 
 			if (string.IsNullOrEmpty(form["name"]))
 			{
@@ -730,7 +724,7 @@ public class TokenVaultController : Controller
 		ResultModel result = new ResultModel();
 		try
 		{
-			var url = "" + _config["IP"] + "/v2/vault";
+			var url = _config["IP"] + "/v2/vault";
 
 			if (string.IsNullOrEmpty(form["name"]))
 			{
@@ -806,14 +800,13 @@ public class TokenVaultController : Controller
     {
         if (!User.Identity.IsAuthenticated) { return RedirectToAction("Login", "User"); }
         var access_token = User.FindFirstValue("token");
-		var url = "" + _config["IP"] + "/v2/vault/get";
+		var url = _config["IP"] + "/v2/vault/get";
 		var httpMethod = HttpMethod.Post;
 		  var param = new Dictionary<string, string>
         {
             {"Merchant_id" ,merchantId.ToString()}
         };
-		ResultModel result;
-		result = await _callApi.CallAPI(url, param, httpMethod);
+		ResultModel result = await _callApi.CallAPI(url, param, httpMethod);
 		if (result.IsSuccess)
 		{
 			TokenVaultResponse response = JsonConvert.DeserializeObject<TokenVaultResponse>(result.Data.ToString());
@@ -872,15 +865,14 @@ public class TokenVaultController : Controller
 	{
 
 		DepartmentsResponse dp = new DepartmentsResponse();
-		var url = "" + _config["IP"] + "/merchant/list";
+		var url = _config["IP"] + "/merchant/list";
 		var httpMethod = HttpMethod.Post;
 		var access_token = User.FindFirstValue("token");
 		var param = new Dictionary<string, string>
 		{
 			{"token",access_token}
 		};
-		ResultModel result;
-		result = await _callApi.CallAPI(url, param, httpMethod);
+		ResultModel result = await _callApi.CallAPI(url, param, httpMethod);
 		if (result.IsSuccess)
 		{
 			dp = JsonConvert.DeserializeObject<DepartmentsResponse>(result.Data.ToString());
@@ -903,15 +895,14 @@ public class TokenVaultController : Controller
 	{
 
 		DepartmentsResponse dp = new DepartmentsResponse();
-		var url = "" + _config["IP"] + "/merchant/list";
+		var url = _config["IP"] + "/merchant/list";
 		var httpMethod = HttpMethod.Post;
 		var access_token = User.FindFirstValue("token");
 		var param = new Dictionary<string, string>
 		{
 			{"token",access_token}
 		};
-		ResultModel result;
-		result = await _callApi.CallAPI(url, param, httpMethod);
+		ResultModel result = await _callApi.CallAPI(url, param, httpMethod);
 		if (result.IsSuccess)
 		{
 			dp = JsonConvert.DeserializeObject<DepartmentsResponse>(result.Data.ToString());
@@ -926,7 +917,7 @@ public class TokenVaultController : Controller
 			}
 		}
 		httpMethod = HttpMethod.Post;
-		 url = "" + _config["IP"] + "/v2/vault/get";
+		 url = _config["IP"] + "/v2/vault/get";
 		 param = new Dictionary<string, string>
 		{
 			{"Merchant_id" ,merchantid.ToString()},
@@ -956,15 +947,14 @@ public class TokenVaultController : Controller
 	public async Task<IActionResult> CreateTokenVault(TokenVaultForCreate tokenVault)
 	{
 		DepartmentsResponse dp = new DepartmentsResponse();
-		var url = "" + _config["IP"] + "/merchant/list";
+		var url = _config["IP"] + "/merchant/list";
 		var httpMethod = HttpMethod.Post;
 		var access_token = User.FindFirstValue("token");
 		var param = new Dictionary<string, string>
 		{
 			{"token",access_token}
 		};
-		ResultModel result;
-		result = await _callApi.CallAPI(url, param, httpMethod);
+		ResultModel result = await _callApi.CallAPI(url, param, httpMethod);
 		if (result.IsSuccess)
 		{
 			dp = JsonConvert.DeserializeObject<DepartmentsResponse>(result.Data.ToString());
@@ -992,7 +982,7 @@ public class TokenVaultController : Controller
 		{
 			return View(tokenVault);
 		}
-		url = "" + _config["IP"] + "/tsp/merchant/vault/add";
+		url = _config["IP"] + "/tsp/merchant/vault/add";
 		param = new Dictionary<string, string>
 				{
 					{ "token", access_token },
@@ -1015,7 +1005,7 @@ public class TokenVaultController : Controller
 
 
 				dp = new DepartmentsResponse();
-				url = "" + _config["IP"] + "/merchant/list";
+				url = _config["IP"] + "/merchant/list";
 				httpMethod = HttpMethod.Post;
 				param = new Dictionary<string, string>
 		{
