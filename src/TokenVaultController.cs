@@ -42,7 +42,6 @@ public class TokenVaultController : Controller
 	[HttpGet]
 	public async Task<IActionResult> List(int merchantId)
 	{
-		TokenVaultResponse response = new TokenVaultResponse();
 		ViewBag.Merchant_id = merchantId;
 
 		DepartmentsResponse dp = new DepartmentsResponse();
@@ -79,7 +78,6 @@ public class TokenVaultController : Controller
         ViewBag.vault_id = vault_id;
 
 
-		var access_token = User.FindFirstValue("token");
 		var httpMethod = HttpMethod.Post;
 		var url = _config["IP"] + "/v2/vault/get";
 		var param = new Dictionary<string, string>
@@ -128,11 +126,9 @@ public class TokenVaultController : Controller
 	[HttpGet]
 	public async Task<IActionResult> ListUsers(int Merchant_id, int vault_id, int field_id)
 	{
-		TokenVaultResponse response = new TokenVaultResponse();
 		ViewBag.Merchant_id = Merchant_id;
 		ViewBag.vault_id = vault_id;
 		ViewBag.field_id = field_id;
-		DepartmentsResponse dp = new DepartmentsResponse();
 
 		var url = _config["IP"] + "/v2/vault/get";
 		var httpMethod = HttpMethod.Post;
@@ -381,7 +377,6 @@ public class TokenVaultController : Controller
 						return RedirectToAction("ListUsers", routeValues);
 			}
 			// AddUsers to token vault access
-			TokenVaultResponse vaultResponse = new TokenVaultResponse();
 			var addUserToVault = _config["IP"] + "/merchant/vault/access";
 			httpMethod = HttpMethod.Post;
 			var paramAddUserToVault = new Dictionary<string, string>
@@ -451,7 +446,6 @@ public class TokenVaultController : Controller
 		routeValues.Add("field_id",field_id.ToString());
 		var url = _config["IP"] + "/v2/vault/get";
 		var httpMethod = HttpMethod.Post;
-		var access_token = User.FindFirstValue("token");
 		var param = new Dictionary<string, string>
 		{
 			{"Merchant_id",Merchant_id.ToString()},
@@ -512,7 +506,6 @@ public class TokenVaultController : Controller
 				return RedirectToAction("ListFields",routeValues);
 			}
 			var httpMethod = HttpMethod.Post;
-			var access_token = User.FindFirstValue("token");
 			var field = new[] {
 								new {act="ADD", key_name=FieldForCreate.name, name=FieldForCreate.name, format_exp = FieldForCreate.format_exp, searchable = true },
 							}; 
@@ -583,7 +576,6 @@ public class TokenVaultController : Controller
 				return result;
 			}
 			var httpMethod = HttpMethod.Post;
-			var access_token = User.FindFirstValue("token");
 			var mks = new
 			{
 				up=GetValidIntegerValue(form["mask"]), 
@@ -594,7 +586,6 @@ public class TokenVaultController : Controller
 			var masks = new[] {
 				new {act = "ADD", field_id  = Convert.ToInt32(form["field_id"]), name  = form["name"].ToString(), type = Convert.ToInt32(form["type"]), setting =maskJson },
 			};
-			string maskName = form["name"];
 			var param = new Dictionary<string, string>
 			{
 				{"Merchant_id",form["merchant_id"]},
@@ -658,7 +649,6 @@ public class TokenVaultController : Controller
 				return result;
 			}
 			var httpMethod = HttpMethod.Post;
-			var access_token = User.FindFirstValue("token");
 			var mks = new
 			{
 				up=Convert.ToInt32(form["mask"]), 
@@ -669,7 +659,6 @@ public class TokenVaultController : Controller
 			var masks = new[] {
 				new {act = "DEL", id=Convert.ToInt32(form["mask_id"]), name  = form["name"].ToString(), type = Convert.ToInt32(form["type"]), setting =maskJson },
 			};
-			string maskName = form["name"];
 			var param = new Dictionary<string, string>
 			{
 				{"Merchant_id",form["merchant_id"]},
@@ -733,7 +722,6 @@ public class TokenVaultController : Controller
 				return result;
 			}
 			var httpMethod = HttpMethod.Post;
-			var access_token = User.FindFirstValue("token");
 			var mks = new
 			{
 				up=Convert.ToInt32(form["mask"]), 
@@ -744,7 +732,6 @@ public class TokenVaultController : Controller
 			var masks = new[] {
 				new {act = "MOD", id=Convert.ToInt32(form["mask_id"]), name  = form["name"].ToString(), type = Convert.ToInt32(form["type"]), setting =maskJson },
 			};
-			string maskName = form["name"];
 			var param = new Dictionary<string, string>
 			{
 				{"Merchant_id",form["merchant_id"]},
@@ -799,7 +786,6 @@ public class TokenVaultController : Controller
 	public async Task<IActionResult> ListTokenVaultAjax(int merchantId)
     {
         if (!User.Identity.IsAuthenticated) { return RedirectToAction("Login", "User"); }
-        var access_token = User.FindFirstValue("token");
 		var url = _config["IP"] + "/v2/vault/get";
 		var httpMethod = HttpMethod.Post;
 		  var param = new Dictionary<string, string>
