@@ -12,13 +12,10 @@ using System.Linq;
 using System.Security.Claims;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Authentication;
-using static backstage.Models.Users.Type;
 using System.Web;
 using System.Net.Http;
 using Newtonsoft.Json.Linq;
 using NLog;
-using static backstage.Models.Admin.Constant;
-using backstage.Models.Admin;
 using TokenVault_management.Models;
 
 namespace backstage.Controllers
@@ -121,12 +118,6 @@ namespace backstage.Controllers
                             }
                             var expireMinute = Convert.ToInt32(_config["LoginExpireMinute"]);
 
-
-                            var tokenKey = _config["TokenKey"];
-                            //設過期時間
-                            CookieOptions option = new CookieOptions();
-                            option.Expires = DateTime.Now.AddMinutes(expireMinute);
-                            option.HttpOnly = true;
 
                             // The service token is stored as a claim in the auth cookie. Every
                             // later action reads it back with FindFirstValue("token") to call the

@@ -35,8 +35,4 @@ namespace backstage.Models.Users
         public User? user { get; set; }
         public string? email { get; set; }
     }
-
-    public static class Type
-    {
-    }
 }

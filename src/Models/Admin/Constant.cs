@@ -1,6 +1,0 @@
-namespace backstage.Models.Admin
-{
-    public static class Constant
-    {
-    }
-}
