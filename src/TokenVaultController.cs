@@ -157,23 +157,23 @@ public class TokenVaultController : Controller
 				url = _config["IP"] + "/user/list";
 				httpMethod = HttpMethod.Post;
 				var types = new string[] { "all" };
-				var a = new
+				var type = new
 				{
 					types
 				};
 				param = new Dictionary<string, string>
 				{
-					{"token",access_token}, {"types", JsonConvert.SerializeObject(a)}, {"email","1"},{"phone","1"}
+					{"token",access_token}, {"types", JsonConvert.SerializeObject(type)}, {"email","1"},{"phone","1"}
 				};
 				result = await _callApi.CallAPI(url, param, httpMethod);
 				if (result.IsSuccess)
 				{
-					UserResponse response2 = JsonConvert.DeserializeObject<UserResponse>(result.Data.ToString());
+					UserResponse userResponse = JsonConvert.DeserializeObject<UserResponse>(result.Data.ToString());
 					List<User> newUserList = new List<User>();
-				foreach (var user in response2.Users)
+				foreach (var user in userResponse.Users)
 				{
-					bool customerExists = field.users.Any(uu => uu.uid == user.uid); 
-					if (!customerExists)
+					bool userOnField = field.users.Any(uu => uu.uid == user.uid); 
+					if (!userOnField)
 					{
 						newUserList.Add(user);
 					}
@@ -205,19 +205,19 @@ public class TokenVaultController : Controller
 					{
 						if ( u.masks.Count> 0)
 						{
-							List<string> resu = new List<string>();
+							List<string> maskTexts = new List<string>();
 							var fieldMask = resultInfo.fields.FirstOrDefault(f=>f.id == field_id) ;
 							foreach (var maskId in u.masks)
 							{
-								var maskname = fieldMask.masks.FirstOrDefault(m => m.id == maskId);
-								if (maskname != null)
+								var mask = fieldMask.masks.FirstOrDefault(m => m.id == maskId);
+								if (mask != null)
 								{
 									// 組合要顯示的文字，例如 "[id] - name - setting"
-									string displayText = $"[{maskname.id}] - {maskname.name} - {maskname.setting}";
-									resu.Add(displayText);
+									string displayText = $"[{mask.id}] - {mask.name} - {mask.setting}";
+									maskTexts.Add(displayText);
 								}
 							}
-							u.masksSettingText = string.Join(", ", resu);
+							u.masksSettingText = string.Join(", ", maskTexts);
 						}
 
 					
@@ -249,21 +249,21 @@ public class TokenVaultController : Controller
 			string url = _config["IP"] + "/user/list";
 			var httpMethod = HttpMethod.Post;
 			var types = new string[] { "all" };
-			var a = new
+			var type = new
 			{
 				types
 			};
 			var paramGetUser = new Dictionary<string, string>
 			{
-				{"token",access_token}, {"types", JsonConvert.SerializeObject(a)}, {"email","1"},{"phone","1"}
+				{"token",access_token}, {"types", JsonConvert.SerializeObject(type)}, {"email","1"},{"phone","1"}
 			};
 			ResultModel result = await _callApi.CallAPI(url, paramGetUser, httpMethod);
 			if (result.IsSuccess)
 			{
-				UserResponse ur = JsonConvert.DeserializeObject<UserResponse>(result.Data.ToString());
-				if (ur.userCount > 0)
+				UserResponse userResponse = JsonConvert.DeserializeObject<UserResponse>(result.Data.ToString());
+				if (userResponse.userCount > 0)
 				{
-					User user = ur.Users.Where(u=>u.uid == user_id).FirstOrDefault();
+					User user = userResponse.Users.Where(u=>u.uid == user_id).FirstOrDefault();
 					if (user == null)
 					{
 						TempData["IsSuccess"] = false;
@@ -519,11 +519,11 @@ public class TokenVaultController : Controller
 			ResultModel result = await _callApi.CallAPI(url, param, httpMethod);
 			if (result.IsSuccess)
 			{
-				FieldsResponse fp = JsonConvert.DeserializeObject<FieldsResponse>(result.Data.ToString());
+				FieldsResponse fieldsResponse = JsonConvert.DeserializeObject<FieldsResponse>(result.Data.ToString());
 
-				if (fp.r == 0)
+				if (fieldsResponse.r == 0)
 				{
-					if (fp.failInfo == null)
+					if (fieldsResponse.failInfo == null)
 					{
 						TempData["IsSuccess"] = true;
 						TempData["msg"] = "Create success";
@@ -532,7 +532,7 @@ public class TokenVaultController : Controller
 					else
 					{
 						TempData["IsSuccess"] = false;
-						TempData["msg"] = Regex.Unescape(string.Join(", ", fp.failInfo));
+						TempData["msg"] = Regex.Unescape(string.Join(", ", fieldsResponse.failInfo));
 						return RedirectToAction("ListFields",routeValues);
 					}
 				}
@@ -576,13 +576,13 @@ public class TokenVaultController : Controller
 				return result;
 			}
 			var httpMethod = HttpMethod.Post;
-			var mks = new
+			var maskSetting = new
 			{
 				up=GetValidIntegerValue(form["mask"]), 
 				min=GetValidIntegerValue(form["size_init"]), 
 				max=GetValidIntegerValue(form["size_end"]), 
 			};
-			var maskJson = System.Text.Json.JsonSerializer.Serialize(mks);
+			var maskJson = System.Text.Json.JsonSerializer.Serialize(maskSetting);
 			var masks = new[] {
 				new {act = "ADD", field_id  = Convert.ToInt32(form["field_id"]), name  = form["name"].ToString(), type = Convert.ToInt32(form["type"]), setting =maskJson },
 			};
@@ -596,11 +596,11 @@ public class TokenVaultController : Controller
 			ResultModel responseMessage = await _callApi.CallAPI(url, param, httpMethod);
 			if (responseMessage.IsSuccess)
 			{
-				TokenVault_management.Models.Response cp = JsonConvert.DeserializeObject<TokenVault_management.Models.Response>(responseMessage.Data.ToString());
+				Response maskResponse = JsonConvert.DeserializeObject<Response>(responseMessage.Data.ToString());
 
-				if (cp.r == 0)
+				if (maskResponse.r == 0)
 				{
-					if (cp.failInfo == null)
+					if (maskResponse.failInfo == null)
 					{
 
 						result.IsSuccess = true;
@@ -610,14 +610,14 @@ public class TokenVaultController : Controller
 					else
 					{
 						result.IsSuccess = false;
-						result.Message = Regex.Unescape(string.Join(", ", cp.failInfo));
+						result.Message = Regex.Unescape(string.Join(", ", maskResponse.failInfo));
 						return result;
 					}
 				}
 				else
 				{
 					result.IsSuccess = false;
-					result.Message = cp.m.ToString();
+					result.Message = maskResponse.m.ToString();
 					return result;
 				}
 			}
@@ -649,13 +649,13 @@ public class TokenVaultController : Controller
 				return result;
 			}
 			var httpMethod = HttpMethod.Post;
-			var mks = new
+			var maskSetting = new
 			{
 				up=Convert.ToInt32(form["mask"]), 
 				min=Convert.ToInt32(form["size_init"]), 
 				max=Convert.ToInt32(form["size_end"]), 
 			};
-			var maskJson = System.Text.Json.JsonSerializer.Serialize(mks);
+			var maskJson = System.Text.Json.JsonSerializer.Serialize(maskSetting);
 			var masks = new[] {
 				new {act = "DEL", id=Convert.ToInt32(form["mask_id"]), name  = form["name"].ToString(), type = Convert.ToInt32(form["type"]), setting =maskJson },
 			};
@@ -669,11 +669,11 @@ public class TokenVaultController : Controller
 			ResultModel responseMessage = await _callApi.CallAPI(url, param, httpMethod);
 			if (responseMessage.IsSuccess)
 			{
-				TokenVault_management.Models.Response cp = JsonConvert.DeserializeObject<TokenVault_management.Models.Response>(responseMessage.Data.ToString());
+				Response maskResponse = JsonConvert.DeserializeObject<Response>(responseMessage.Data.ToString());
 
-				if (cp.r == 0)
+				if (maskResponse.r == 0)
 				{
-					if (cp.failInfo == null)
+					if (maskResponse.failInfo == null)
 					{
 
 						result.IsSuccess = true;
@@ -683,14 +683,14 @@ public class TokenVaultController : Controller
 					else
 					{
 						result.IsSuccess = false;
-						result.Message = Regex.Unescape(string.Join(", ", cp.failInfo));
+						result.Message = Regex.Unescape(string.Join(", ", maskResponse.failInfo));
 						return result;
 					}
 				}
 				else
 				{
 					result.IsSuccess = false;
-					result.Message = cp.m.ToString();
+					result.Message = maskResponse.m.ToString();
 					return result;
 				}
 			}
@@ -722,13 +722,13 @@ public class TokenVaultController : Controller
 				return result;
 			}
 			var httpMethod = HttpMethod.Post;
-			var mks = new
+			var maskSetting = new
 			{
 				up=Convert.ToInt32(form["mask"]), 
 				min=Convert.ToInt32(form["size_init"]), 
 				max=Convert.ToInt32(form["size_end"]), 
 			};
-			var maskJson = System.Text.Json.JsonSerializer.Serialize(mks);
+			var maskJson = System.Text.Json.JsonSerializer.Serialize(maskSetting);
 			var masks = new[] {
 				new {act = "MOD", id=Convert.ToInt32(form["mask_id"]), name  = form["name"].ToString(), type = Convert.ToInt32(form["type"]), setting =maskJson },
 			};
@@ -742,11 +742,11 @@ public class TokenVaultController : Controller
 			ResultModel responseMessage = await _callApi.CallAPI(url, param, httpMethod);
 			if (responseMessage.IsSuccess)
 			{
-				TokenVault_management.Models.Response cp = JsonConvert.DeserializeObject<TokenVault_management.Models.Response>(responseMessage.Data.ToString());
+				Response maskResponse = JsonConvert.DeserializeObject<Response>(responseMessage.Data.ToString());
 
-				if (cp.r == 0)
+				if (maskResponse.r == 0)
 				{
-					if (cp.failInfo == null)
+					if (maskResponse.failInfo == null)
 					{
 
 						result.IsSuccess = true;
@@ -756,14 +756,14 @@ public class TokenVaultController : Controller
 					else
 					{
 						result.IsSuccess = false;
-						result.Message = Regex.Unescape(string.Join(", ", cp.failInfo));
+						result.Message = Regex.Unescape(string.Join(", ", maskResponse.failInfo));
 						return result;
 					}
 				}
 				else
 				{
 					result.IsSuccess = false;
-					result.Message = cp.m.ToString();
+					result.Message = maskResponse.m.ToString();
 					return result;
 				}
 			}
@@ -977,8 +977,8 @@ public class TokenVaultController : Controller
 		result = await _callApi.CallAPI(url, param, httpMethod);
 		if (result.IsSuccess)
 		{
-			UserAddResponse ur = JsonConvert.DeserializeObject<UserAddResponse>(result.Data.ToString());
-			if (ur.r == 0)
+			UserAddResponse vaultAddResponse = JsonConvert.DeserializeObject<UserAddResponse>(result.Data.ToString());
+			if (vaultAddResponse.r == 0)
 			{
 				TempData["IsSuccess"] = true;
 				TempData["msg"] = "新增Vault成功";
@@ -987,7 +987,7 @@ public class TokenVaultController : Controller
 			else
 			{
 				TempData["IsSuccess"] = false;
-				TempData["msg"] = JsonConvert.SerializeObject(ur.m);
+				TempData["msg"] = JsonConvert.SerializeObject(vaultAddResponse.m);
 
 
 				dp = new DepartmentsResponse();
