@@ -374,14 +374,14 @@ namespace backstage.Controllers
                         {
                             if (user_Response.userCount > 0)
                             {
-                                User? User = user_Response.Users.Where(u => u.username == username).FirstOrDefault();
-                                if (User == null)
+                                User? matchUser = user_Response.Users.Where(u => u.username == username).FirstOrDefault();
+                                if (matchUser == null)
                                 {
                                     TempData["IsSuccess"] = false;
                                     TempData["msg"] = "使用者不存在";
                                     return RedirectToReturnUrl(returnUrl);
                                 }
-                                return View(User);
+                                return View(matchUser);
                             }
                             else
                             {
@@ -560,8 +560,8 @@ namespace backstage.Controllers
 
                     // Uniqueness is checked against the list fetched above. Matching the user's
                     // own uid is allowed, so saving without changing the name or username passes.
-                    User? User = UserResponse.Users.Where(u => u.name == user.name).FirstOrDefault();
-                    if (User != null && User.uid != user.uid)
+                    User? sameNameUser = UserResponse.Users.Where(u => u.name == user.name).FirstOrDefault();
+                    if (sameNameUser != null && sameNameUser.uid != user.uid)
                     {
                         ModelState.AddModelError("name", "name重複");
                     }
@@ -570,8 +570,8 @@ namespace backstage.Controllers
                     {
                         ModelState.AddModelError("username", "username必填");
                     }
-                    var result_user = UserResponse.Users.Where(u => u.username == user.username).FirstOrDefault();
-                    if (result_user != null && result_user.uid != user.uid)
+                    var sameUsernameUser = UserResponse.Users.Where(u => u.username == user.username).FirstOrDefault();
+                    if (sameUsernameUser != null && sameUsernameUser.uid != user.uid)
                     {
                         ModelState.AddModelError("username", "username重複");
                     }
@@ -686,10 +686,10 @@ namespace backstage.Controllers
 
             if (result.IsSuccess)
             {
-                DepartmentsResponse? user_Response = JsonConvert.DeserializeObject<DepartmentsResponse>(result.Data.ToString());
-                if (user_Response.r == 0)
+                DepartmentsResponse? departmentsResponse = JsonConvert.DeserializeObject<DepartmentsResponse>(result.Data.ToString());
+                if (departmentsResponse.r == 0)
                 {
-                    return View(user_Response.merchant);
+                    return View(departmentsResponse.merchant);
                 }
                 else
                 {
@@ -899,10 +899,10 @@ namespace backstage.Controllers
                     url = _config["IP"] + "/user/mod";
                     // Only uid and enabled are sent, so the service should change just that field.
                     // The list lookup above only confirms that the uid exists.
-                    var adminMod = new { uid = uid, enabled = enabled };
+                    var enabledMod = new { uid = uid, enabled = enabled };
                     parameters = new Dictionary<string, string>
                     {
-                        { "token", token }, { "data", JsonConvert.SerializeObject(adminMod) }
+                        { "token", token }, { "data", JsonConvert.SerializeObject(enabledMod) }
                     };
                     result = await _callApi.CallAPI(url, parameters, httpMethod);
                     if (result.IsSuccess)
